@@ -529,7 +529,7 @@ public class AppEnvironment
     public static readonly Encoding TextEncoding = Encoding.GetEncoding("GB18030");
 
     /// <summary>
-    /// Every read also writes: it loads and saves the config. On a new day it stores the date, sets
+    /// Every read under 999 also writes: it loads and saves the config. On a new day it stores the date, sets
     /// Serial to 1 and returns 0. On the same day it returns the stored Serial and stores Serial+1
     /// while the value is under 999, so reads give 0, 1, 2 and so on, then 999 repeatedly. An
     /// unparseable Serial counts as 0, and a missing Date or Serial key throws.
@@ -558,7 +558,11 @@ public class AppEnvironment
                     config.AppSettings.Settings["Serial"].Value = (index + 1).ToString("G");
                 }
             }
-            config.Save( );
+            // At 999 nothing changed, and Mono saves an unchanged config as an empty one.
+            if (index < 999)
+            {
+                config.Save( );
+            }
             config = null;
             return index;
         }
