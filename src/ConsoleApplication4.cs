@@ -211,8 +211,8 @@ public abstract class SignerHandle
     }
     /// <summary>
     /// The order matters: the subject and expiry checks read the values that SelectCertificate
-    /// fills in. Failed checks surface as exceptions, and because isSelected is set only after all
-    /// three return, a throw makes the next call start over.
+    /// fills in. An empty selection returns false. Failed checks surface as exceptions, and because
+    /// isSelected is set only after all three return, a throw makes the next call start over.
     /// </summary>
     protected virtual bool ValidateCerticate()
     {
@@ -221,6 +221,10 @@ public abstract class SignerHandle
         {
             DateTime overdueTime = DateTime.MaxValue;
             valid = SelectCertificate(ref overdueTime);
+            if (!valid)
+            {
+                return false;
+            }
             valid = IsSupportedCerticate();
             valid = IsCertValidDate(overdueTime);
             isSelected = true;
@@ -232,7 +236,7 @@ public abstract class SignerHandle
     /// <summary>
     /// Clears the cached list first so that repeated calls do not pile up duplicates. It then opens
     /// the existing store with the widest access allowed, without creating it, and copies each
-    /// certificate into certificateList.
+    /// certificate into certificateList before closing the store.
     /// </summary>
     protected virtual void OpenCertStore( )
     {
@@ -243,6 +247,7 @@ public abstract class SignerHandle
         {
             certificateList.Add((CAPICOM.Certificate) enumerator.Current);
         }
+        currentStore.Close( );
     }
 
 
@@ -425,8 +430,14 @@ namespace ConsoleApplication4
 
                                 string outfileSign = "path/to/your/file";
                                 // Execute throws if a certificate check fails, and the outer catch
-                                // reports it. Otherwise OpId now holds the chosen subject.
+                                // reports it. It returns false when no certificate was chosen.
+                                // Otherwise OpId now holds the chosen subject.
                                 bool isexist = sp.Execute(outfileSign);
+                                if (!isexist)
+                                {
+                                    Console.WriteLine("-999");
+                                    break;
+                                }
 
                                 string opid = sp.OpId;
                                 // Passes the subject chosen through CAPICOM to the component's
@@ -473,6 +484,7 @@ namespace ConsoleApplication4
                                 // This boolean alone decides the printed code: 0 on success, -999
                                 // otherwise.
                                 bool result1 = signData.CFCA_AUSign_2HASH_FILE(1, param5);
+                                File.Delete(dataFile);
 
                                 if (result1)
                                 {

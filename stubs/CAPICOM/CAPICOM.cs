@@ -112,6 +112,7 @@ namespace CAPICOM
     public class StoreClass
     {
         private readonly CertificatesClass certificates = new CertificatesClass();
+        private X509Store store;
 
         public Certificates Certificates
         {
@@ -129,20 +130,18 @@ namespace CAPICOM
             {
                 flags |= OpenFlags.OpenExistingOnly;
             }
-            var store = new X509Store(storeName, StoreLocation.CurrentUser);
+            store = new X509Store(storeName, StoreLocation.CurrentUser);
             store.Open(flags);
-            try
+            certificates.Clear();
+            foreach (X509Certificate2 certificate in store.Certificates)
             {
-                certificates.Clear();
-                foreach (X509Certificate2 certificate in store.Certificates)
-                {
-                    certificates.Add(new Certificate(certificate));
-                }
+                certificates.Add(new Certificate(certificate));
             }
-            finally
-            {
-                store.Close();
-            }
+        }
+
+        public void Close()
+        {
+            store.Close();
         }
     }
 }
