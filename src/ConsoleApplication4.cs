@@ -94,8 +94,8 @@ namespace Stockpile.Common.Generate
 /// </summary>
 public abstract class SignerHandle
 {
-    private CAPICOM.StoreClass currentStore = new global::CAPICOM.StoreClass( );
-    private CAPICOM.Certificates certificateList = new global::CAPICOM.CertificatesClass( );
+    private CAPICOM.StoreClass currentStore = new CAPICOM.StoreClass( );
+    private CAPICOM.Certificates certificateList = new CAPICOM.CertificatesClass( );
     /// <summary>
     /// Set only after selection, the subject check and the expiry check have all returned. Later
     /// ValidateCerticate calls then skip straight to true.
@@ -180,8 +180,8 @@ public abstract class SignerHandle
     public bool IsSupportedCerticate()
     {
         bool valid = false;
-        if ((System.Text.RegularExpressions.Regex.IsMatch(selectedSubject, @"\d{9}.s.\d{4}"))
-            || (System.Text.RegularExpressions.Regex.IsMatch(selectedSubject, @"\d{14}.s.\d{5}")))
+        if ((Regex.IsMatch(selectedSubject, @"\d{9}.s.\d{4}"))
+            || (Regex.IsMatch(selectedSubject, @"\d{14}.s.\d{5}")))
         {
             valid = true;
         }
@@ -329,10 +329,10 @@ namespace ConsoleApplication4
         {
             try
             {
-                CRYPTOKITAXAUICBCGABLib.CryptoAgencyAUICBCGABClass signData = new CRYPTOKITAXAUICBCGABLib.CryptoAgencyAUICBCGABClass();
+                CryptoAgencyAUICBCGABClass signData = new CryptoAgencyAUICBCGABClass();
                 // The type is set to 9 before any command runs. Only the FT command switches it to
                 // 10.
-                var initResult = signData.CFCA_SetCOMType_GM(9);
+                signData.CFCA_SetCOMType_GM(9);
 
                 if (args.Length > 0)
                 {
@@ -575,7 +575,6 @@ public class AppEnvironment
             {
                 config.Save( );
             }
-            config = null;
             return index;
         }
     }
