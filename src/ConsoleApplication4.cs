@@ -422,8 +422,8 @@ namespace ConsoleApplication4
                                 param1 = args[2];
                                 param2 = args[3];
                                 param3 = args[4];
-                                var param4 = args[5];
-                                var param5 = args[6];
+                                var resultPath = args[5];
+                                var fileName = args[6];
 
                                 ConcreteSignerHandle sp = new ConcreteSignerHandle();
                                 Encoding encoding = AppEnvironment.TextEncoding;
@@ -456,22 +456,22 @@ namespace ConsoleApplication4
                                 // subject, the generated file name from args[6] and a fixed prompt
                                 // line.
                                 string tbsData1 = "<?xml version=\"1.0\" encoding=\"gb18030\"?><TradeData><field name=\"证书ID\" value=\"{0}\" DisplayOnScreen=\"TRUE\"/><field name=\"生成文件名\" value=\"{1}\" DisplayOnScreen=\"TRUE\"/><field name=\"\" value=\"请留意U盾的提示\" DisplayOnScreen=\"TRUE\"/></TradeData>";
-                                tbsData1 = string.Format(tbsData1, opid, param5);
+                                tbsData1 = string.Format(tbsData1, opid, fileName);
                                 // Lengths are byte counts in GB18030, not character counts, so a
                                 // Chinese character adds two or four bytes.
-                                int tbsData1ByteCount = encoding.GetByteCount(tbsData1);
-                                tbsData1Format = string.Format(tbsData1Format, tbsData1ByteCount.ToString("D10"), tbsData1);
+                                int byteCount = encoding.GetByteCount(tbsData1);
+                                tbsData1Format = string.Format(tbsData1Format, byteCount.ToString("D10"), tbsData1);
 
                                 string tbsData2 = "确认交易，请按OK键。";
-                                tbsData1ByteCount = encoding.GetByteCount(tbsData2);
-                                tbsData2Format = string.Format(tbsData2Format, tbsData1ByteCount.ToString("D10"), tbsData2);
+                                byteCount = encoding.GetByteCount(tbsData2);
+                                tbsData2Format = string.Format(tbsData2Format, byteCount.ToString("D10"), tbsData2);
 
                                 // Outer block 11 wraps blocks 21 and 22 together. Its length
                                 // therefore includes their type and length headers and the tail
                                 // fixed in tbsData2Format.
                                 string tbsTempData = string.Format("{0}{1}", tbsData1Format, tbsData2Format);
-                                tbsData1ByteCount = encoding.GetByteCount(tbsTempData);
-                                string tbsData = string.Format(tbsFormat, tbsData1ByteCount.ToString("D10"), tbsTempData);
+                                byteCount = encoding.GetByteCount(tbsTempData);
+                                string tbsData = string.Format(tbsFormat, byteCount.ToString("D10"), tbsTempData);
 
                                 //设置TBS数据列表
                                 int ret = signData.CFCA_SetSignInfo_2HASH(tbsData, 1, 0);
@@ -480,13 +480,13 @@ namespace ConsoleApplication4
                                 // The temp file and args[5] are registered under the same option,
                                 // at indexes 0 and 1.
                                 ret = signData.CFCA_SetSignInfo_2HASH(dataFile, 3, 0);
-                                ret = signData.CFCA_SetSignInfo_2HASH(param4, 3, 1);
+                                ret = signData.CFCA_SetSignInfo_2HASH(resultPath, 3, 1);
                                 // This boolean alone decides the printed code: 0 on success, -999
                                 // otherwise.
-                                bool result1 = signData.CFCA_AUSign_2HASH_FILE(1, param5);
+                                bool signed = signData.CFCA_AUSign_2HASH_FILE(1, fileName);
                                 File.Delete(dataFile);
 
-                                if (result1)
+                                if (signed)
                                 {
                                     Console.WriteLine("0");
                                 }
